@@ -1,4 +1,3 @@
-using DirectoryServices;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Text.RegularExpressions;
