@@ -65,6 +65,19 @@ namespace MinoTia.WMI_UserGroup
         }
         #endregion
 
+        /// <summary>
+        /// Accounts are equal when of the same type with the same Sid, Name and Domain.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            Account account = obj as Account;
+            return account != null && account.GetType() == GetType() && account.Sid == Sid && account.Name == Name && account.Domain == Domain;
+        }
+
+        public override int GetHashCode()
+        {
+            return (Sid + "\\" + Name + "\\" + Domain).GetHashCode();
+        }
     }
 
     /// <summary>

@@ -21,8 +21,8 @@ namespace MinoTia.WMI_UserGroup
     {
 
         /// <summary>
-        /// These lists are static and never cleared, so every call in one process adds to the same
-        /// results; domain accounts found by an earlier run stay in later results.
+        /// Filled by FillGroupsAndMappings; each GetAllGroupUsersAndDomain call points them at its
+        /// own fresh lists.
         /// </summary>
         private static List<IAccount> domainUserGroupMappings = new List<IAccount>();
         private static List<IAccount> domainUsers = new List<IAccount>();
@@ -67,11 +67,10 @@ namespace MinoTia.WMI_UserGroup
 
             var x = forest.Domains;
 
-            // The domain lists are the shared static lists, not the fresh ones added above, so the
-            // returned dictionary aliases state kept across calls.
-            accounts["domain_groups"] = domainGroups;
-            accounts["domain_users"] = domainUsers;
-            accounts["user_group_domain"] = domainUserGroupMappings;
+            // The domain lists are the fresh ones added above, so no call returns an earlier one's.
+            domainGroups = accounts["domain_groups"];
+            domainUsers = accounts["domain_users"];
+            domainUserGroupMappings = accounts["user_group_domain"];
 
             // Domain lookup must run first: only identifiers the global catalog did not find are
             // then matched against local accounts.
@@ -222,8 +221,8 @@ namespace MinoTia.WMI_UserGroup
                                     if (!domainUsers.Contains(user))
                                         domainUsers.Add(user);
 
-                                    // Mappings are de-duplicated by Equals on User and Group; this
-                                    // only removes repeats if those types define value equality.
+                                    // Mappings are de-duplicated by the value equality of User and
+                                    // Group.
                                     if (domainUserGroupMappings.FirstOrDefault(ug => ((UserGroup)ug).Group.Equals(group) && ((UserGroup)ug).User.Equals(user)) == null)
                                         domainUserGroupMappings.Add(new UserGroup(user, group));
                                 }
