@@ -63,9 +63,10 @@ namespace MinoTia.WMI_UserGroup
             {
             }
 
-            Forest forest = Forest.GetCurrentForest();
-
-            var x = forest.Domains;
+            using (Forest forest = Forest.GetCurrentForest())
+            {
+                var x = forest.Domains;
+            }
 
             // The domain lists are the fresh ones added above, so no call returns an earlier one's.
             domainGroups = accounts["domain_groups"];
@@ -85,14 +86,16 @@ namespace MinoTia.WMI_UserGroup
         {
             // Runs the import on a pool thread and blocks until it signals; any failure comes back
             // as text and is rethrown here as a plain Exception, losing the original type.
-            AutoResetEvent autoResetEvent = new AutoResetEvent(false);
-            StringBuilder exceptionDescription = new StringBuilder();
+            using (AutoResetEvent autoResetEvent = new AutoResetEvent(false))
+            {
+                StringBuilder exceptionDescription = new StringBuilder();
 
-            ThreadPool.QueueUserWorkItem(new WaitCallback(this.PoolWorker), new object[] { autoResetEvent, exceptionDescription });
-            WaitHandle.WaitAll(new WaitHandle[] { autoResetEvent });
+                ThreadPool.QueueUserWorkItem(new WaitCallback(this.PoolWorker), new object[] { autoResetEvent, exceptionDescription });
+                WaitHandle.WaitAll(new WaitHandle[] { autoResetEvent });
 
-            if (exceptionDescription.Length > 0)
-                throw new Exception(exceptionDescription.ToString());
+                if (exceptionDescription.Length > 0)
+                    throw new Exception(exceptionDescription.ToString());
+            }
         }
 
         public void InsertDBAllGroupUsersAndDomain()
@@ -172,68 +175,71 @@ namespace MinoTia.WMI_UserGroup
         {
             List<string> notFoundSids = new List<string>();
 
-            Forest forest = Forest.GetCurrentForest();
-            GlobalCatalog globalCatalog = forest.FindGlobalCatalog();
-
-            foreach (string sid in sids)
+            using (Forest forest = Forest.GetCurrentForest())
+            using (GlobalCatalog globalCatalog = forest.FindGlobalCatalog())
             {
-                using (DirectorySearcher dSearcher = globalCatalog.GetDirectorySearcher())
+                foreach (string sid in sids)
                 {
-                    dSearcher.PageSize = 500;
-                    // The identifier is escaped so backslashes, asterisks or parentheses in it
-                    // cannot change the filter's structure.
-                    dSearcher.Filter = string.Format("(&(|(objectClass=user)(objectClass=group))(|(objectCategory=group)(objectCategory=user)) (objectSid={0}))", EscapeLdapFilterValue(sid));
-
-                    SearchResult sResult = dSearcher.FindOne();
-                    if (sResult != null)
+                    using (DirectorySearcher dSearcher = globalCatalog.GetDirectorySearcher())
                     {
-                        DirectoryEntry de = new DirectoryEntry(sResult.Path);
-                        string domain = GetDomainName(de);
+                        dSearcher.PageSize = 500;
+                        // The identifier is escaped so backslashes, asterisks or parentheses in it
+                        // cannot change the filter's structure.
+                        dSearcher.Filter = string.Format("(&(|(objectClass=user)(objectClass=group))(|(objectCategory=group)(objectCategory=user)) (objectSid={0}))", EscapeLdapFilterValue(sid));
 
-                        SecurityIdentifier objSid = new SecurityIdentifier((byte[])sResult.Properties["objectSid"][0], 0);
-                        string name = (string)sResult.Properties["samAccountName"][0];
-
-                        // Anything whose objectCategory does not contain "CN=Group" is treated as
-                        // a user.
-                        if (sResult.Properties["objectCategory"][0].ToString().IndexOf("CN=Group", StringComparison.InvariantCultureIgnoreCase) < 0)
+                        SearchResult sResult = dSearcher.FindOne();
+                        if (sResult != null)
                         {
-                            User user = new User(objSid.Value, name, domain);
-                            if (!domainUsers.Contains(user))
-                                domainUsers.Add(user);
+                            string domain;
+                            using (DirectoryEntry de = new DirectoryEntry(sResult.Path))
+                                domain = GetDomainName(de);
+
+                            SecurityIdentifier objSid = new SecurityIdentifier((byte[])sResult.Properties["objectSid"][0], 0);
+                            string name = (string)sResult.Properties["samAccountName"][0];
+
+                            // Anything whose objectCategory does not contain "CN=Group" is treated as
+                            // a user.
+                            if (sResult.Properties["objectCategory"][0].ToString().IndexOf("CN=Group", StringComparison.InvariantCultureIgnoreCase) < 0)
+                            {
+                                User user = new User(objSid.Value, name, domain);
+                                if (!domainUsers.Contains(user))
+                                    domainUsers.Add(user);
+                            }
+                            else
+                            {
+                                Group group = new Group(objSid.Value, name, domain);
+
+                                // Throws if the group cannot be found by name in its domain, since gp
+                                // is used without a null check.
+                                using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, domain))
+                                using (GroupPrincipal gp = GroupPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, name))
+                                {
+                                    // GetMembers(true) flattens nested groups, so only user principals are
+                                    // recorded; intermediate groups get no mapping.
+                                    foreach (Principal principal in gp.GetMembers(true))
+                                    {
+                                        if (!principal.StructuralObjectClass.Equals("group", StringComparison.InvariantCultureIgnoreCase))
+                                        {
+                                            User user = new User(principal.Sid.Value, principal.SamAccountName, GetDomainName(principal.DistinguishedName));
+
+                                            if (!domainUsers.Contains(user))
+                                                domainUsers.Add(user);
+
+                                            // Mappings are de-duplicated by the value equality of User and
+                                            // Group.
+                                            if (domainUserGroupMappings.FirstOrDefault(ug => ((UserGroup)ug).Group.Equals(group) && ((UserGroup)ug).User.Equals(user)) == null)
+                                                domainUserGroupMappings.Add(new UserGroup(user, group));
+                                        }
+                                    }
+                                }
+
+                                if (!domainGroups.Contains(group))
+                                    domainGroups.Add(group);
+                            }
                         }
                         else
-                        {
-                            Group group = new Group(objSid.Value, name, domain);
-
-                            PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, domain);
-                            // Throws if the group cannot be found by name in its domain, since gp
-                            // is used without a null check.
-                            GroupPrincipal gp = GroupPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, name);
-
-                            // GetMembers(true) flattens nested groups, so only user principals are
-                            // recorded; intermediate groups get no mapping.
-                            foreach (Principal principal in gp.GetMembers(true))
-                            {
-                                if (!principal.StructuralObjectClass.Equals("group", StringComparison.InvariantCultureIgnoreCase))
-                                {
-                                    User user = new User(principal.Sid.Value, principal.SamAccountName, GetDomainName(principal.DistinguishedName));
-
-                                    if (!domainUsers.Contains(user))
-                                        domainUsers.Add(user);
-
-                                    // Mappings are de-duplicated by the value equality of User and
-                                    // Group.
-                                    if (domainUserGroupMappings.FirstOrDefault(ug => ((UserGroup)ug).Group.Equals(group) && ((UserGroup)ug).User.Equals(user)) == null)
-                                        domainUserGroupMappings.Add(new UserGroup(user, group));
-                                }
-                            }
-
-                            if (!domainGroups.Contains(group))
-                                domainGroups.Add(group);
-                        }
+                            notFoundSids.Add(sid);
                     }
-                    else
-                        notFoundSids.Add(sid);
                 }
             }
 

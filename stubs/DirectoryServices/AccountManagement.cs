@@ -16,7 +16,7 @@ namespace System.DirectoryServices.AccountManagement
         SamAccountName = 0
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType, string name)
         {
@@ -24,9 +24,13 @@ namespace System.DirectoryServices.AccountManagement
         }
 
         internal string Name { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class Principal
+    public class Principal : IDisposable
     {
         internal Principal(Entry entry)
         {
@@ -54,6 +58,10 @@ namespace System.DirectoryServices.AccountManagement
         public string DistinguishedName
         {
             get { return Entry.Dn; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace System.DirectoryServices.ActiveDirectory
 {
-    public class Forest
+    public class Forest : IDisposable
     {
         private Forest()
         {
@@ -26,9 +26,13 @@ namespace System.DirectoryServices.ActiveDirectory
         {
             return new GlobalCatalog();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class GlobalCatalog
+    public class GlobalCatalog : IDisposable
     {
         internal GlobalCatalog()
         {
@@ -37,6 +41,10 @@ namespace System.DirectoryServices.ActiveDirectory
         public DirectorySearcher GetDirectorySearcher()
         {
             return new DirectorySearcher(null, "GC://");
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
