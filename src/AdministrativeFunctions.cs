@@ -52,9 +52,7 @@ namespace MinoTia.WMI_UserGroup
             try
             {
                 // Overwrite local user info (if local machine is not the same as running machine).
-                bool isOnLocalMachine = false;
-
-                isOnLocalMachine = bool.Parse(ConfigurationManager.AppSettings["IsRunningOnLocalMachine"]);
+                bool isOnLocalMachine = bool.Parse(ConfigurationManager.AppSettings["IsRunningOnLocalMachine"]);
 
                 if (isOnLocalMachine)
                     machine = ConfigurationManager.AppSettings["LocalMachineName"];
@@ -65,7 +63,7 @@ namespace MinoTia.WMI_UserGroup
 
             using (Forest forest = Forest.GetCurrentForest())
             {
-                var x = forest.Domains;
+                var domains = forest.Domains;
             }
 
             // The domain lists are the fresh ones added above, so no call returns an earlier one's.
@@ -114,12 +112,8 @@ namespace MinoTia.WMI_UserGroup
                 dtoUserGroupDomain.DELETE_ALL_USERS_FROM_ACTIVE_DIRECTORY.AddDELETE_ALL_USERS_FROM_ACTIVE_DIRECTORYRow("");
                 SqlUtil.FillData(null, dtoPermissions);
 
-                string sid;
                 foreach (DTOPermissions.DIM_PERMISSIONRow objDB in dtoPermissions.DIM_PERMISSION)
-                {
-                    sid = objDB.SID;
-                    sidsDb.Add(sid);
-                }
+                    sidsDb.Add(objDB.SID);
  
                 Dictionary<string, List<IAccount>> accounts = GetAllGroupUsersAndDomain(sidsDb);
 
@@ -509,9 +503,7 @@ namespace MinoTia.WMI_UserGroup
         private void PoolWorker(Object state)
         {
             Object[] args = (Object[])state;
-            AutoResetEvent autoResetEvent;
-
-            autoResetEvent = (AutoResetEvent)args[0];
+            AutoResetEvent autoResetEvent = (AutoResetEvent)args[0];
             StringBuilder exceptionDescription = args[1] as StringBuilder;
 
             try
