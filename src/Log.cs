@@ -29,17 +29,13 @@ namespace MinoTia.WMI_UserGroup
             // Any failure while building or writing the entry is swallowed so logging never throws
             // back into the caller.
             try{
-                StackTrace st;
-                StackFrame sf;
-                MethodBase mb;
-
                 // Passing true captures file information; without debug symbols GetFileName
                 // returns null and the File line is left empty.
-                st = new StackTrace(true);
+                StackTrace st = new StackTrace(true);
                 // Frame 1 is the direct caller of LogException, so the file and method recorded
                 // are those of the code that caught the error, not of this helper.
-                sf = st.GetFrame(1);
-                mb = sf.GetMethod();
+                StackFrame sf = st.GetFrame(1);
+                MethodBase mb = sf.GetMethod();
                 string strMessage = "\n--------OccuringTime:    " + DateTime.Now.ToString() + "   ------------\n";
                 strMessage += "File:     " + sf.GetFileName() + "\n";
                 strMessage += "Method:   " + mb.ReflectedType.ToString() + "." + mb.Name + "\n";
