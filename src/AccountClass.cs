@@ -5,7 +5,7 @@ namespace MinoTia.WMI_UserGroup
     /// </summary>
     public class Account : IAccount
     {
-        #region Var and electors
+        #region Fields
 
         private string _sid;
         private string _name;
@@ -26,7 +26,7 @@ namespace MinoTia.WMI_UserGroup
         }
         #endregion
 
-        #region Elector and Getter
+        #region Setter and Getter
 
         public string Sid
         {
